@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-using AlpacaIT.DynamicLighting;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -1,5 +1,5 @@
-// Plain stand-in for the Unity engine (UnityEngine and its Rendering, SceneManagement and
-// Serialization namespaces), holding only the members that the scripts, the example and the tests
+// Plain stand-in for the Unity engine (UnityEngine and its Rendering and SceneManagement
+// namespaces), holding only the members that the scripts, the example and the tests
 // call. It hosts components in memory; nothing is rendered. The host sends the engine's messages
 // (Start, LateUpdate, OnBecameVisible, ...) itself with GameObject.SendMessage.
 using System;
@@ -478,17 +478,6 @@ namespace UnityEngine.SceneManagement
             go.scene.m_Objects.Remove(go);
             go.scene = scene;
             scene.m_Objects.Add(go);
-        }
-    }
-}
-
-namespace UnityEngine.Serialization
-{
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class FormerlySerializedAsAttribute : Attribute
-    {
-        public FormerlySerializedAsAttribute(string oldName)
-        {
         }
     }
 }
